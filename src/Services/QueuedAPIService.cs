@@ -134,7 +134,7 @@ public class QueuedAPIService : IDisposable
         // Verificar caché primero
         if (marketDataCache.TryGetValue(itemId, out var cachedData))
         {
-            var lastUpdate = DateTimeOffset.FromUnixTimeSeconds(cachedData.LastUploadTime).DateTime;
+            var lastUpdate = DateTimeOffset.FromUnixTimeSeconds(cachedData.lastUploadTime).DateTime;
             if (DateTime.UtcNow - lastUpdate < TimeSpan.FromHours(1))
             {
                 Interlocked.Increment(ref cacheHits);

@@ -359,7 +359,7 @@ namespace DraraVik.Services
         /// <summary>
         /// Método de prueba para verificar conectividad con la API de Universalis
         /// </summary>
-        public async Task<List<UniversalisRecentItem>> TestApiConnectionAsync(string datacenter = "Ragnarok")
+        public async Task<List<UniversalisStatsItem>> TestApiConnectionAsync(string datacenter = "Ragnarok")
         {
             // Diagnostic call that logs the status, the body size and the first 10 items. Every
             // failure returns an empty list, so an empty result cannot be told apart from no data.
@@ -389,13 +389,13 @@ namespace DraraVik.Services
                         if (string.IsNullOrWhiteSpace(jsonContent))
                         {
                             _pluginLog.Error("[TEST] ❌ Respuesta vacía de la API");
-                            return new List<UniversalisRecentItem>();
+                            return new List<UniversalisStatsItem>();
                         }
                         
                         try
                         {
-                            var result = JsonConvert.DeserializeObject<UniversalisMostRecentlyUpdatedResponse>(jsonContent);
-                            var items = result?.items ?? new List<UniversalisRecentItem>();
+                            var result = JsonConvert.DeserializeObject<UniversalisStatsResponse>(jsonContent);
+                            var items = result?.items ?? new List<UniversalisStatsItem>();
                             
                             _pluginLog.Information($"[TEST] ✅ Prueba exitosa! Se obtuvieron {items.Count} items");
                             
@@ -423,13 +423,13 @@ namespace DraraVik.Services
                             _pluginLog.Error($"[TEST] ❌ Error deserializando JSON: {jsonEx.Message}");
                             // Only the first 500 characters of the body are logged.
                             _pluginLog.Error($"[TEST] Contenido problemático: {jsonContent.Substring(0, Math.Min(500, jsonContent.Length))}");
-                            return new List<UniversalisRecentItem>();
+                            return new List<UniversalisStatsItem>();
                         }
                     }
                     else
                     {
                         _pluginLog.Error($"[TEST] ❌ Error en la respuesta: {response.StatusCode} - {jsonContent}");
-                        return new List<UniversalisRecentItem>();
+                        return new List<UniversalisStatsItem>();
                     }
                 }
                 finally
@@ -440,7 +440,7 @@ namespace DraraVik.Services
             catch (Exception ex)
             {
                 _pluginLog.Error(ex, $"[TEST] ❌ Error en prueba de conectividad: {ex.Message}");
-                return new List<UniversalisRecentItem>();
+                return new List<UniversalisStatsItem>();
             }
         }
 

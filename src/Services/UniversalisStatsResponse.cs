@@ -11,6 +11,7 @@ namespace DraraVik.Services
     public class UniversalisStatsItem
     {
         public int itemID { get; set; }
+        public int worldID { get; set; }
         public long lastUploadTime { get; set; }
     }
 }

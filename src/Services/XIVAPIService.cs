@@ -237,7 +237,7 @@ namespace DraraVik.Services
                 using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(30));
                 var response = await httpClient.GetStringAsync(url, cts.Token);
                 
-                var data = Newtonsoft.Json.JsonConvert.DeserializeObject<Models.UniversalisStatsResponse>(response);
+                var data = Newtonsoft.Json.JsonConvert.DeserializeObject<UniversalisStatsResponse>(response);
                 if (data?.items != null)
                 {
                     items.AddRange(data.items.Select(item => item.itemID));
@@ -267,7 +267,7 @@ namespace DraraVik.Services
                 using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(30));
                 var response = await httpClient.GetStringAsync(url, cts.Token);
                 
-                var data = Newtonsoft.Json.JsonConvert.DeserializeObject<Models.UniversalisStatsResponse>(response);
+                var data = Newtonsoft.Json.JsonConvert.DeserializeObject<UniversalisStatsResponse>(response);
                 if (data?.items != null)
                 {
                     items.AddRange(data.items.Select(item => item.itemID));

@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Collections.Generic;
+using DraraVik.Models;
 
 namespace DraraVik.Test;
 
@@ -99,28 +100,4 @@ public class TestUniversalis
             Console.WriteLine($"❌ Item {itemId}: Error - {ex.Message}");
         }
     }
-}
-
-public class UniversalisItemData
-{
-    public List<UniversalisHistoryEntry>? recentHistory { get; set; }
-    public List<UniversalisListing>? listings { get; set; }
-}
-
-public class UniversalisHistoryEntry
-{
-    public long pricePerUnit { get; set; }
-    public int quantity { get; set; }
-    public long timestamp { get; set; }
-}
-
-public class UniversalisListing
-{
-    public long pricePerUnit { get; set; }
-    public int quantity { get; set; }
-    public long total { get; set; }
-    public long tax { get; set; }
-    public bool hq { get; set; }
-    public string? retainerName { get; set; }
-    public string? worldName { get; set; }
 }
