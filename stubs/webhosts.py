@@ -70,8 +70,9 @@ def universalis(path, query):
                  for w in worlds for i, m in UNIVERSALIS["markets"].get(w["name"], {}).items()]
         items.sort(key=lambda i: i["lastUploadTime"], reverse=rest[2] == "most-recently-updated")
         return 200, {"items": items[:number("entries")]}
-    if len(rest) == 2 and worlds_of(rest[0]) is not None:
-        worlds, ids = worlds_of(rest[0]), rest[1].split(",")
+    worlds = worlds_of(rest[0]) if len(rest) == 2 else None
+    if worlds is not None:
+        ids = rest[1].split(",")
         found = {i: market(worlds, i, number("listings"), number("entries")) for i in ids}
         if len(ids) == 1:
             return (200, found[ids[0]]) if found[ids[0]] else (404, {"message": "Unknown item"})
