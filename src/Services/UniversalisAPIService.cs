@@ -30,8 +30,7 @@ public class UniversalisAPIService : IDisposable
     /// </summary>
     private readonly SemaphoreSlim _rateLimitSemaphore;
     /// <summary>
-    /// Applied in finally after the slot is released, so it delays the caller's return rather than
-    /// holding the slot.
+    /// Applied in finally before the slot is released, so the next request waits for it.
     /// </summary>
     private readonly TimeSpan _rateLimitDelay = TimeSpan.FromMilliseconds(100); // 10 requests/second max
     private bool _disposed;
@@ -112,11 +111,9 @@ public class UniversalisAPIService : IDisposable
         }
         finally
         {
-            // Releasing before the delay lets the next queued request start while this caller is
-            // still pausing.
+            // Respetar rate limiting de Universalis: el turno se libera tras la pausa
+            await Task.Delay(_rateLimitDelay);
             _rateLimitSemaphore.Release();
-            // Respetar rate limiting de Universalis
-            await Task.Delay(_rateLimitDelay, cancellationToken);
         }
     }
 
@@ -150,7 +147,15 @@ public class UniversalisAPIService : IDisposable
 
             var tasks = batch.Select(async itemId =>
             {
-                var data = await GetMarketDataAsync(itemId, datacenter, cancellationToken);
+                UniversalisItemData? data = null;
+                try
+                {
+                    data = await GetMarketDataAsync(itemId, datacenter, cancellationToken);
+                }
+                catch (OperationCanceledException)
+                {
+                    // Cancelado mientras esperaba turno: queda fuera y se conserva lo ya obtenido
+                }
                 return new { ItemId = itemId, Data = data };
             });
 
@@ -167,7 +172,7 @@ public class UniversalisAPIService : IDisposable
             }
 
             // Delay entre lotes para respetar rate limiting
-            await Task.Delay(200, cancellationToken);
+            await Task.Delay(200);
         }
 
         Plugin.PluginLog.Information($"Successfully fetched data for {results.Count}/{itemList.Count} items");
@@ -238,8 +243,8 @@ public class UniversalisAPIService : IDisposable
         }
         finally
         {
+            await Task.Delay(_rateLimitDelay);
             _rateLimitSemaphore.Release();
-            await Task.Delay(_rateLimitDelay, cancellationToken);
         }
     }
 
