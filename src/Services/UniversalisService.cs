@@ -121,7 +121,7 @@ namespace DraraVik.Services
                         await Task.Delay(delayTime, cancellationToken);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                 {
                     _lastError = DateTime.Now;
                     _pluginLog.Error(ex, $"Error getting market data for item {itemId} on {datacenter}, retry {retry + 1}");
@@ -169,7 +169,12 @@ namespace DraraVik.Services
                 {
                     try
                     {
-                        var response = await MakeRequestAsync<UniversalisMultiItemResponse>(url, cancellationToken);
+                        // Con un solo ID, Universalis responde con el ítem suelto, sin el mapa items
+                        var response = chunk.Length > 1
+                            ? await MakeRequestAsync<UniversalisMultiItemResponse>(url, cancellationToken)
+                            : await MakeRequestAsync<UniversalisItemData>(url, cancellationToken) is { } single
+                                ? new UniversalisMultiItemResponse { items = new() { [chunk[0].ToString()] = single } }
+                                : null;
                         // Response keys are strings. Keys that do not parse as uint are dropped,
                         // and an id the service leaves out is simply missing from the result.
                         if (response?.items != null)
@@ -197,7 +202,7 @@ namespace DraraVik.Services
                             await Task.Delay(delayTime, cancellationToken);
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                     {
                         _lastError = DateTime.Now;
                         _pluginLog.Error(ex, $"Error getting market data for batch on {datacenter}, retry {retry + 1}");
@@ -341,19 +346,20 @@ namespace DraraVik.Services
         private async Task EnforceRateLimit(CancellationToken cancellationToken)
         {
             // Each request starts at least RequestDelayMs after the previously recorded start; a
-            // call 50 ms after the last one waits 150 ms. The wait blocks the thread while it
-            // holds the lock, because await cannot be used inside lock.
+            // call 50 ms after the last one waits 150 ms. The lock only reserves the start time,
+            // and the wait is awaited after it, because await cannot be used inside lock.
+            var delayTime = TimeSpan.Zero;
             lock (_lockObject)
             {
                 var timeSinceLastRequest = DateTime.Now - _lastRequestTime;
                 if (timeSinceLastRequest < TimeSpan.FromMilliseconds(RequestDelayMs))
                 {
-                    var delayTime = TimeSpan.FromMilliseconds(RequestDelayMs) - timeSinceLastRequest;
-                    Task.Delay(delayTime, cancellationToken).Wait(cancellationToken);
+                    delayTime = TimeSpan.FromMilliseconds(RequestDelayMs) - timeSinceLastRequest;
                 }
-                // Recorded after the wait, so the next gap is measured from this request's start.
-                _lastRequestTime = DateTime.Now;
+                // Recorded as the start after the wait, so the next gap is measured from it.
+                _lastRequestTime = DateTime.Now + delayTime;
             }
+            await Task.Delay(delayTime, cancellationToken);
         }
 
         /// <summary>
@@ -378,7 +384,7 @@ namespace DraraVik.Services
                 {
                     await EnforceRateLimit(CancellationToken.None);
                     
-                    var response = await _httpClient.GetAsync(url);
+                    using var response = await _httpClient.GetAsync(url);
                     var jsonContent = await response.Content.ReadAsStringAsync();
                     
                     _pluginLog.Information($"[TEST] Respuesta HTTP: {response.StatusCode}");
