@@ -24,7 +24,7 @@ public class QueuedAPIService : IDisposable
     
     // Cachés locales para conversiones instantáneas
     private readonly ConcurrentDictionary<uint, string> itemNameCache;
-    private readonly ConcurrentDictionary<uint, UniversalisItemData> marketDataCache;
+    private readonly ConcurrentDictionary<(uint, string), UniversalisItemData> marketDataCache;
     
     // Control de threads y workers
     private readonly CancellationTokenSource cancellationTokenSource;
@@ -68,7 +68,7 @@ public class QueuedAPIService : IDisposable
         // Inicializar cola y cachés
         requestQueue = new ConcurrentQueue<APIRequest>();
         itemNameCache = new ConcurrentDictionary<uint, string>();
-        marketDataCache = new ConcurrentDictionary<uint, UniversalisItemData>();
+        marketDataCache = new ConcurrentDictionary<(uint, string), UniversalisItemData>();
         
         // Control de rate limiting
         cancellationTokenSource = new CancellationTokenSource();
@@ -132,7 +132,7 @@ public class QueuedAPIService : IDisposable
     public Task<UniversalisItemData?> QueueMarketDataRequestAsync(uint itemId, string datacenter)
     {
         // Verificar caché primero
-        if (marketDataCache.TryGetValue(itemId, out var cachedData))
+        if (marketDataCache.TryGetValue((itemId, datacenter), out var cachedData))
         {
             var lastUpdate = DateTimeOffset.FromUnixTimeSeconds(cachedData.lastUploadTime).DateTime;
             if (DateTime.UtcNow - lastUpdate < TimeSpan.FromHours(1))
@@ -142,7 +142,7 @@ public class QueuedAPIService : IDisposable
             }
             else
             {
-                marketDataCache.TryRemove(itemId, out _);
+                marketDataCache.TryRemove((itemId, datacenter), out _);
             }
         }
         
@@ -218,7 +218,11 @@ public class QueuedAPIService : IDisposable
             {
                 case APIRequestType.ItemName:
                     var itemName = await GetItemNameFromAPIAsync(request.ItemId);
-                    itemNameCache.TryAdd(request.ItemId, itemName);
+                    // El nombre de respaldo no se guarda, para volver a consultarlo
+                    if (itemName != $"Item #{request.ItemId}")
+                    {
+                        itemNameCache.TryAdd(request.ItemId, itemName);
+                    }
                     request.TaskCompletionSource.SetResult(itemName);
                     break;
                     
@@ -226,12 +230,13 @@ public class QueuedAPIService : IDisposable
                     var marketData = await GetMarketDataFromAPIAsync(request.ItemId, request.Datacenter);
                     if (marketData != null)
                     {
-                        marketDataCache.TryAdd(request.ItemId, marketData);
+                        marketDataCache.TryAdd((request.ItemId, request.Datacenter), marketData);
                         request.TaskCompletionSource.SetResult(marketData);
                     }
                     else
                     {
                         request.TaskCompletionSource.SetException(new Exception("No se pudieron obtener datos de mercado"));
+                        return;
                     }
                     break;
             }
@@ -360,6 +365,9 @@ public class QueuedAPIService : IDisposable
         {
             pluginLog.Warning(ex, "Error esperando workers al cerrar");
         }
+        
+        // Cancelar las peticiones que quedaron en cola
+        ClearQueue();
         
         cancellationTokenSource.Dispose();
         rateLimitSemaphore.Dispose();
