@@ -134,7 +134,6 @@ namespace DraraVik.Services
 
             // Último recurso: fallback mejorado
             var fallbackName = $"Item #{itemId}";
-            itemNameCache[itemId] = fallbackName;
             Console.WriteLine($"🔢 Usando fallback final para item {itemId}: {fallbackName}");
             return fallbackName;
         }
