@@ -48,11 +48,38 @@ public class NetworkTests : IDisposable
     }
 
     [Fact]
+    public async Task CancellingDuringARequestGivesNullAndKeepsWhatWasGathered()
+    {
+        var cancel = new CancellationTokenSource();
+        using var cancelling = new Plugin(new DebugHookLog(message =>
+        {
+            if (message.StartsWith("Fetching") && !message.Contains("item 17 ")) cancel.Cancel();
+        }));
+        var service = cancelling.UniversalisAPIService;
+        Assert.Null(await service.GetMarketDataAsync(13, "Chaos", cancel.Token));
+        cancel = new CancellationTokenSource();
+        Assert.Null(await service.GetMarketableItemsAsync(cancel.Token));
+        cancel = new CancellationTokenSource();
+        Assert.Equal(new uint[] { 17 }, (await service.GetMultipleMarketDataAsync(new uint[] { 17, 13, 19 }, "Chaos", cancel.Token)).Keys);
+    }
+
+    private class DebugHookLog(Action<string> onDebug) : IPluginLog
+    {
+        public void Debug(string message) => onDebug(message);
+        public void Information(string message) { }
+        public void Warning(string message) { }
+        public void Warning(Exception exception, string message) { }
+        public void Error(string message) { }
+        public void Error(Exception exception, string message) { }
+    }
+
+    [Fact]
     public async Task MarketDataOfManyItemsLeavesOutUnknownIds()
     {
         uint[] ids = { 17, 13, 999999 };
         Assert.Equal(new uint[] { 17, 13 }, (await plugin.UniversalisService.GetMultipleMarketDataAsync(ids, "Chaos")).Keys);
         Assert.Equal(new uint[] { 17, 13 }, (await plugin.UniversalisAPIService.GetMultipleMarketDataAsync(ids, "Chaos")).Keys);
+        Assert.Equal(new uint[] { 19 }, (await plugin.UniversalisService.GetMultipleMarketDataAsync(new uint[] { 19 }, "Chaos")).Keys);
     }
 
     [Fact]
@@ -90,6 +117,9 @@ public class NetworkTests : IDisposable
         var names = await plugin.XIVAPIService.GetMultipleItemNamesAsync(new() { 2, 4 });
         Assert.Equal(new[] { "Fire Shard", "Wind Shard" }, new[] { names[2], names[4] });
         Assert.Equal("Ice Shard", await plugin.QueuedAPIService.QueueItemNameRequestAsync(3));
+
+        plugin.XIVAPIService.Dispose();
+        Assert.DoesNotContain("Item #", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "item_names_cache.json")));
     }
 
     [Fact]
@@ -99,6 +129,8 @@ public class NetworkTests : IDisposable
         await queue.QueueMarketDataRequestAsync(19, "Chaos");
         await queue.QueueMarketDataRequestAsync(19, "Chaos");
         Assert.Equal(1, queue.GetStats().CacheHits);
+        await queue.QueueMarketDataRequestAsync(17, "Chaos");
+        Assert.Single((await queue.QueueMarketDataRequestAsync(17, "Light"))!.listings!);
 
         var waiting = Enumerable.Range(1000, 40).Select(id => queue.QueueItemNameRequestAsync((uint)id)).ToList();
         queue.ClearQueue();
@@ -125,6 +157,20 @@ public class NetworkTests : IDisposable
             Assert.Equal(new[] { false, true }, flags);
             Assert.False(service.TooManyRequests);
         }
+    }
+
+    [Fact]
+    public async Task WaitingForTheGapBetweenRequestsDoesNotBlockTheCaller()
+    {
+        using var httpClient = new HttpClient(new ReplyHandler(() =>
+            new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{\"listings\": []}") }));
+        using var service = new UniversalisService(httpClient, new ConsolePluginLog());
+        await service.GetMarketDataAsync(17, "Chaos");
+        var clock = Stopwatch.StartNew();
+        var calls = new[] { service.GetMarketDataAsync(17, "Chaos"), service.GetMarketDataAsync(17, "Chaos") };
+        Assert.InRange(clock.ElapsedMilliseconds, 0, 150);
+        Assert.All(await Task.WhenAll(calls), Assert.NotNull);
+        Assert.InRange(clock.ElapsedMilliseconds, 350, 5000);
     }
 
     private class ReplyHandler(Func<HttpResponseMessage> reply) : HttpMessageHandler
