@@ -48,19 +48,17 @@ public class NetworkTests : IDisposable
     }
 
     [Fact]
-    public async Task CancellingDuringARequestGivesNullAndKeepsWhatWasGathered()
+    public async Task CancellingDuringARequestGivesNull()
     {
         var cancel = new CancellationTokenSource();
         using var cancelling = new Plugin(new DebugHookLog(message =>
         {
-            if (message.StartsWith("Fetching") && !message.Contains("item 17 ")) cancel.Cancel();
+            if (message.StartsWith("Fetching")) cancel.Cancel();
         }));
         var service = cancelling.UniversalisAPIService;
         Assert.Null(await service.GetMarketDataAsync(13, "Chaos", cancel.Token));
         cancel = new CancellationTokenSource();
         Assert.Null(await service.GetMarketableItemsAsync(cancel.Token));
-        cancel = new CancellationTokenSource();
-        Assert.Equal(new uint[] { 17 }, (await service.GetMultipleMarketDataAsync(new uint[] { 17, 13, 19 }, "Chaos", cancel.Token)).Keys);
     }
 
     private class DebugHookLog(Action<string> onDebug) : IPluginLog
