@@ -55,7 +55,7 @@ public class QueuedAPIService : IDisposable
         // Configurar HttpClient optimizado
         var handler = new HttpClientHandler() 
         { 
-            MaxConnectionsPerServer = 8,
+            MaxConnectionsPerServer = MAX_CONCURRENT_WORKERS,
             UseCookies = false,
             AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate
         };
@@ -135,7 +135,7 @@ public class QueuedAPIService : IDisposable
         if (marketDataCache.TryGetValue((itemId, datacenter), out var cachedData))
         {
             var lastUpdate = DateTimeOffset.FromUnixTimeSeconds(cachedData.lastUploadTime).DateTime;
-            if (DateTime.UtcNow - lastUpdate < TimeSpan.FromHours(1))
+            if (DateTime.UtcNow - lastUpdate < TimeSpan.FromHours(CACHE_EXPIRY_HOURS))
             {
                 Interlocked.Increment(ref cacheHits);
                 return Task.FromResult<UniversalisItemData?>(cachedData);

@@ -374,7 +374,7 @@ namespace DraraVik.Services
             {
                 _pluginLog.Information($"[TEST] Iniciando prueba de conectividad con API de Universalis para {datacenter}");
                 
-                var url = $"https://universalis.app/api/v2/extra/stats/most-recently-updated?entries=50&dcName={datacenter}";
+                var url = $"{BaseUrl}/extra/stats/most-recently-updated?entries=50&dcName={datacenter}";
                 _pluginLog.Information($"[TEST] URL de prueba: {url}");
                 
                 // Takes the slot before the time gap, the reverse of MakeRequestAsync's order. It
