@@ -31,7 +31,7 @@ namespace DraraVik.Services
         /// <summary>
         /// Total attempts, not extra retries: 3 means one try plus two retries.
         /// </summary>
-        private const int MaxRetries = 3;
+        private const int MaxAttempts = 3;
         
         /// <summary>
         /// Changed only through Interlocked.
@@ -95,7 +95,7 @@ namespace DraraVik.Services
 
             // A null result (an empty body or JSON null) is not an exception, but it still uses up
             // an attempt, and the next try follows with no delay.
-            while (retry < MaxRetries)
+            while (retry < MaxAttempts)
             {
                 try
                 {
@@ -112,7 +112,7 @@ namespace DraraVik.Services
                     // whose message contains "429".
                     _tooManyRequests = true;
                     _lastError = DateTime.Now;
-                    if (retry < MaxRetries - 1)
+                    if (retry < MaxAttempts - 1)
                     {
                         // Backoff doubles per attempt: 2 s after the first 429, 4 s after the
                         // second. No wait follows the last attempt.
@@ -125,7 +125,7 @@ namespace DraraVik.Services
                 {
                     _lastError = DateTime.Now;
                     _pluginLog.Error(ex, $"Error getting market data for item {itemId} on {datacenter}, retry {retry + 1}");
-                    if (retry < MaxRetries - 1)
+                    if (retry < MaxAttempts - 1)
                     {
                         // Other errors wait linearly: 1 s, then 2 s.
                         await Task.Delay(TimeSpan.FromSeconds(retry + 1), cancellationToken);
@@ -165,7 +165,7 @@ namespace DraraVik.Services
                 var url = $"{BaseUrl}/{datacenter}/{itemIdsString}";
                 var retry = 0;
 
-                while (retry < MaxRetries)
+                while (retry < MaxAttempts)
                 {
                     try
                     {
@@ -195,7 +195,7 @@ namespace DraraVik.Services
                     {
                         _tooManyRequests = true;
                         _lastError = DateTime.Now;
-                        if (retry < MaxRetries - 1)
+                        if (retry < MaxAttempts - 1)
                         {
                             var delayTime = TimeSpan.FromSeconds(Math.Pow(2, retry + 1));
                             _pluginLog.Warning($"Rate limited on batch request, waiting {delayTime.TotalSeconds}s before retry {retry + 1}");
@@ -206,7 +206,7 @@ namespace DraraVik.Services
                     {
                         _lastError = DateTime.Now;
                         _pluginLog.Error(ex, $"Error getting market data for batch on {datacenter}, retry {retry + 1}");
-                        if (retry < MaxRetries - 1)
+                        if (retry < MaxAttempts - 1)
                         {
                             await Task.Delay(TimeSpan.FromSeconds(retry + 1), cancellationToken);
                         }
