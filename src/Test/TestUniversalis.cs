@@ -82,8 +82,8 @@ public class TestUniversalis
                     Console.WriteLine($"   🏛️ Impuesto: {cheapestListing.tax:N0} gil");
                     
                     // Calcular precio con impuestos
-                    var netPrice = cheapestListing.pricePerUnit + (cheapestListing.tax / Math.Max(1, cheapestListing.quantity));
-                    Console.WriteLine($"   💳 Con impuestos: {netPrice:N0} gil");
+                    var priceWithTax = cheapestListing.pricePerUnit + (cheapestListing.tax / Math.Max(1, cheapestListing.quantity));
+                    Console.WriteLine($"   💳 Con impuestos: {priceWithTax:N0} gil");
                 }
                 else
                 {
